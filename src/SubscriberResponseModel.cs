@@ -1,0 +1,7 @@
+namespace ModelLayer_Logging
+{
+    public class SubscriberResponseModel
+    {
+        public string AppID { get; set; }
+    }
+}
