@@ -192,7 +192,7 @@ namespace DataAccessLayer_Logging
 
             }
         }
-        public static DynamicObject DynamicProcWithParamsSingle<T>(string sql, object parms, string connectionName = null)
+        public static dynamic DynamicProcWithParamsSingle<T>(string sql, object parms, string connectionName = null)
         {
             using (var cnn = GetOpenConnection(connectionName))
             {

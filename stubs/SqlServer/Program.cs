@@ -152,17 +152,14 @@ public static class SqlServerStandIn
                 Done(w, tok, ddl ? 1 : 0x11, 0, ddl ? 0 : reader.RecordsAffected);
                 continue;
             }
-            // Column type from the values: bigint, float, else nvarchar(max).
+            // Column type from the values: bigint when all are integers, else nvarchar(max).
             var kinds = Enumerable.Range(0, reader.FieldCount).Select(c =>
-            {
-                var vs = rows.Select(row => row[c]).Where(v => v is not DBNull).ToList();
-                return vs.Count == 0 ? 's' : vs.All(v => v is long) ? 'i' : vs.All(v => v is long or double) ? 'f' : 's';
-            }).ToArray();
+                rows.Any(row => row[c] is long) && rows.All(row => row[c] is long or DBNull) ? 'i' : 's').ToArray();
             w.Write((byte)0x81); w.Write((ushort)kinds.Length);
             for (int c = 0; c < kinds.Length; c++)
             {
                 w.Write(0); w.Write((ushort)1);
-                w.Write(kinds[c] == 'i' ? new byte[] { 0x26, 8 } : kinds[c] == 'f' ? new byte[] { 0x6D, 8 } : new byte[] { 0xE7, 0xFF, 0xFF });
+                w.Write(kinds[c] == 'i' ? new byte[] { 0x26, 8 } : new byte[] { 0xE7, 0xFF, 0xFF });
                 if (kinds[c] == 's') w.Write(Collation);
                 BVar(w, reader.GetName(c));
             }
@@ -172,7 +169,7 @@ public static class SqlServerStandIn
                 for (int c = 0; c < kinds.Length; c++)
                 {
                     var v = row[c];
-                    if (kinds[c] != 's') { if (v is DBNull) w.Write((byte)0); else { w.Write((byte)8); if (v is long l) w.Write(l); else w.Write(Convert.ToDouble(v)); } continue; }
+                    if (kinds[c] == 'i') { if (v is long l) { w.Write((byte)8); w.Write(l); } else w.Write((byte)0); continue; }
                     if (v is DBNull) { w.Write(ulong.MaxValue); continue; }
                     var b = Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
                     w.Write((ulong)b.Length);
