@@ -57,8 +57,7 @@ public static class SqlServerStandIn
                 }
             }
         }
-        catch (EndOfStreamException) { }
-        catch (IOException) { }
+        catch (IOException) { } // the client closed the connection
     }
 
     static void Handle(SqliteConnection db, byte type, byte[] p, BinaryWriter w)
@@ -95,7 +94,7 @@ public static class SqlServerStandIn
                 if (name != "") args[name] = values[i];
             }
             sql = proc == null ? (string)values[0] : Procs.TryGetValue(proc, out var body) ? body : null;
-            if (sql == null) { Error(w, $"Could not find stored procedure '{proc}'.", 2812); return; }
+            if (sql == null) { Error(w, $"Could not find stored procedure '{proc}'.", 2812, rpc); return; }
         }
         try { Run(db, sql, args, w, rpc); }
         catch (Exception e) { Error(w, e.Message, 50000, rpc); return; }
@@ -105,8 +104,7 @@ public static class SqlServerStandIn
             w.Write((byte)1); w.Write(0); w.Write((ushort)0); w.Write((byte)0x26); w.Write(size);
             var v = args.GetValueOrDefault(name);
             if (v is null or DBNull) w.Write((byte)0);
-            else if (size == 4) { w.Write(size); w.Write(Convert.ToInt32(v)); }
-            else { w.Write(size); w.Write(Convert.ToInt64(v)); }
+            else { w.Write(size); if (size == 4) w.Write(Convert.ToInt32(v)); else w.Write(Convert.ToInt64(v)); }
         }
         Done(w, rpc ? 0xFE : 0xFD, 0, 0, 0);
     }
@@ -132,8 +130,9 @@ public static class SqlServerStandIn
         sql = Regex.Replace(sql, @"INT\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)", "INTEGER", IgnoreCase);
         sql = Regex.Replace(sql, @"\(\s*MAX\s*\)", "", IgnoreCase);
         sql = Regex.Replace(sql, @"@@IDENTITY|SCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", IgnoreCase);
+        int tok = rpc ? 0xFF : 0xFD;
         var create = Regex.Match(sql, @"^\s*CREATE\s+PROC(?:EDURE)?\s+(\w+).*?\bAS\b(.*)$", Singleline | IgnoreCase);
-        if (create.Success) { Procs[create.Groups[1].Value] = create.Groups[2].Value; Done(w, rpc ? 0xFF : 0xFD, 1, 0, 0); return; }
+        if (create.Success) { Procs[create.Groups[1].Value] = create.Groups[2].Value; Done(w, tok, 1, 0, 0); return; }
         foreach (var s in Regex.Split(sql, ";(?=(?:[^']*'[^']*')*[^']*$)").Where(s => s.Trim() != ""))
         {
             var set = Regex.Match(s, @"^\s*SET\s+(@\w+)\s*=(.*)$", Singleline | IgnoreCase);
@@ -145,7 +144,6 @@ public static class SqlServerStandIn
             using var reader = cmd.ExecuteReader();
             var rows = new List<object[]>();
             while (reader.Read()) { var row = new object[reader.FieldCount]; reader.GetValues(row); rows.Add(row); }
-            int tok = rpc ? 0xFF : 0xFD;
             if (reader.FieldCount == 0) // DDL gives no count, as SQL Server
             {
                 bool ddl = Regex.IsMatch(s, @"^\s*(CREATE|DROP|ALTER)\b", IgnoreCase);
@@ -153,23 +151,23 @@ public static class SqlServerStandIn
                 continue;
             }
             // Column type from the values: bigint when all are integers, else nvarchar(max).
-            var kinds = Enumerable.Range(0, reader.FieldCount).Select(c =>
-                rows.Any(row => row[c] is long) && rows.All(row => row[c] is long or DBNull) ? 'i' : 's').ToArray();
-            w.Write((byte)0x81); w.Write((ushort)kinds.Length);
-            for (int c = 0; c < kinds.Length; c++)
+            var ints = Enumerable.Range(0, reader.FieldCount).Select(c =>
+                rows.Any(row => row[c] is long) && rows.All(row => row[c] is long or DBNull)).ToArray();
+            w.Write((byte)0x81); w.Write((ushort)ints.Length);
+            for (int c = 0; c < ints.Length; c++)
             {
                 w.Write(0); w.Write((ushort)1);
-                w.Write(kinds[c] == 'i' ? new byte[] { 0x26, 8 } : new byte[] { 0xE7, 0xFF, 0xFF });
-                if (kinds[c] == 's') w.Write(Collation);
+                if (ints[c]) w.Write(new byte[] { 0x26, 8 });
+                else { w.Write(new byte[] { 0xE7, 0xFF, 0xFF }); w.Write(Collation); }
                 BVar(w, reader.GetName(c));
             }
             foreach (var row in rows)
             {
                 w.Write((byte)0xD1);
-                for (int c = 0; c < kinds.Length; c++)
+                for (int c = 0; c < ints.Length; c++)
                 {
                     var v = row[c];
-                    if (kinds[c] == 'i') { if (v is long l) { w.Write((byte)8); w.Write(l); } else w.Write((byte)0); continue; }
+                    if (ints[c]) { if (v is long l) { w.Write((byte)8); w.Write(l); } else w.Write((byte)0); continue; }
                     if (v is DBNull) { w.Write(ulong.MaxValue); continue; }
                     var b = Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
                     w.Write((ulong)b.Length);
@@ -181,7 +179,7 @@ public static class SqlServerStandIn
         }
     }
 
-    static void Error(BinaryWriter w, string message, int number, bool rpc = true)
+    static void Error(BinaryWriter w, string message, int number, bool rpc)
     {
         w.Write((byte)0xAA); w.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + 1 + 4));
         w.Write(number); w.Write((byte)1); w.Write((byte)16);
