@@ -7,7 +7,7 @@ namespace DataAccessLayer_Logging
 {
     public class LoggingRepository
     {
-        SQLDapperHelper obj;
+        SQLDapperHelper dapperHelper;
         /// <summary>
         /// Dapper turns each public property of objLog into a parameter of itsp_SaveApiLogs, so
         /// property names must match the procedure's parameters. The result is always 0.
@@ -17,8 +17,8 @@ namespace DataAccessLayer_Logging
          int response = 0;
             try
             {
-                obj = new SQLDapperHelper();
-                obj.Execute("itsp_SaveApiLogs", objLog);
+                dapperHelper = new SQLDapperHelper();
+                dapperHelper.Execute("itsp_SaveApiLogs", objLog);
             }
             catch (Exception ex)
             {
@@ -35,10 +35,10 @@ namespace DataAccessLayer_Logging
                 DynamicParameters dynamicParams = new DynamicParameters();
                 dynamicParams.Add("AppID", objparam.AppID);               
 
-                obj = new SQLDapperHelper();
+                dapperHelper = new SQLDapperHelper();
                 // Only AppID is sent. The first row maps to the model, and null comes back when
                 // the procedure returns no row.
-                response = obj.QueryFirstOrDefault<SubscriberResponseModel>("usp_ValidateSubscriberRequest", dynamicParams);
+                response = dapperHelper.QueryFirstOrDefault<SubscriberResponseModel>("usp_ValidateSubscriberRequest", dynamicParams);
 
                 return response;
             }
@@ -67,8 +67,8 @@ namespace DataAccessLayer_Logging
                 dynamicParams.Add("MethodName", objparam.MethodName);
                 dynamicParams.Add("Header", objparam.Header);
 
-                obj = new SQLDapperHelper();
-                response = obj.QueryFirstOrDefault<LogisticRequestResponseModel>("usp_SaveLogisticRequestResponse", dynamicParams);
+                dapperHelper = new SQLDapperHelper();
+                response = dapperHelper.QueryFirstOrDefault<LogisticRequestResponseModel>("usp_SaveLogisticRequestResponse", dynamicParams);
 
                 return (Task.FromResult(response));
             }
